@@ -197,7 +197,8 @@ namespace ixneNex
                 Array.Clear(sRow, 0, sRow.Length);
                 sRow[0] = nNum.ToString();
                 sRow[1] = Conversions.ToString(dr["TABLE_NAME"]);
-                sRow[2] = dr["DESCRIPTION"].ToString();
+                // SQLite keeps no description for a table.
+                sRow[2] = "";
                 df.Rows.Add(sRow);
             }
 
