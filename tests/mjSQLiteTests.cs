@@ -97,9 +97,10 @@ namespace ixneNex.Tests
             Assert.True(m_DB.AddColumn("t", "e", mjDBBase.enmFieldType.eString, 0, null, "DEF_UPDATE"));
             Assert.True(m_DB.AddColumn("t", "n", mjDBBase.enmFieldType.eInteger, 0, null, "UPDATE t SET n = 5"));
             Assert.Equal("x|''|5", Scalar("SELECT s || '|' || quote(e) || '|' || n FROM t"));
-            DataRow drS = m_DB.GetSchema_Fields("t").Rows[1];
+            DataTable dtF = m_DB.GetSchema_Fields("t");
+            DataRow drS = dtF.Rows[1];
             Assert.Equal("'x'|False|10", drS["F_DEF"] + "|" + drS["F_NULL"] + "|" + drS["F_SIZE"]);
-            Assert.Equal("255", m_DB.GetSchema_Fields("t").Rows[2]["F_SIZE"]);
+            Assert.Equal("255", dtF.Rows[2]["F_SIZE"]);
 
             bool bRet = true;
             Assert.Equal("ExecuteNonQuery Error", BoxCaption(() => bRet = m_DB.AddColumn("t", "a", mjDBBase.enmFieldType.eInteger, 0, null, "UPDATE t SET n = 6")));
@@ -128,8 +129,9 @@ namespace ixneNex.Tests
                  "CREATE TABLE c (id INTEGER PRIMARY KEY, pid INTEGER REFERENCES p(id), name VARCHAR(20), made DATETIME DEFAULT (datetime('now', 'localtime')))",
                  "CREATE INDEX ix_c_name ON c(name)");
 
-            Assert.Equal("P", m_DB.GetSchema_Fields("p").Rows[0]["F_KEY"]);
-            Assert.Equal("integer(Auto)", m_DB.GetSchema_Fields("p").Rows[0]["F_TYPE"]);
+            DataRow drP = m_DB.GetSchema_Fields("p").Rows[0];
+            Assert.Equal("P", drP["F_KEY"]);
+            Assert.Equal("integer(Auto)", drP["F_TYPE"]);
 
             DataTable dt = m_DB.GetSchema_Fields("c");
             Assert.Equal(new object[] { 1, 2, 3, 4 }, new[] { dt.Rows[0]["F_ORD"], dt.Rows[1]["F_ORD"], dt.Rows[2]["F_ORD"], dt.Rows[3]["F_ORD"] });
