@@ -136,7 +136,7 @@ namespace ixneNex
             // defVal is concatenated unquoted, so string defaults must already carry their quotes.
             if (!(defVal is null))
             {
-                if (Operators.ConditionalCompareObjectNotEqual(defVal, "NULL", false))
+                if (Operators.CompareString(Conversions.ToString(defVal), "NULL", false) != 0)
                 {
                     sSQL += " NOT NULL";
                     sSQL = Conversions.ToString(Operators.ConcatenateObject(sSQL + " DEFAULT ", defVal));
@@ -422,6 +422,7 @@ namespace ixneNex
             if (!KeepDbConn(false))
             {
                 S = "";
+                cmd.Dispose();
             }
             else
             {
@@ -434,7 +435,7 @@ namespace ixneNex
                         // With iCodeLen 5 that gives "00001".
                         S = Strings.StrDup(iCodeLen - 1, "0") + "1";
                     }
-                    else if (Conversions.ToLong(objWork) < (Math.Pow(10d, iCodeLen) - 2d))
+                    else if (Conversions.ToLong(objWork) < (Math.Pow(10d, iCodeLen) - 1d))
                     {
                         // The format string is iCodeLen zeros, which left-pads the result. For
                         // example, 41 + 1 formatted with "0000" gives "0042".

@@ -96,7 +96,8 @@ namespace ixneNex.Tests
             Assert.True(m_DB.AddColumn("t", "s", mjDBBase.enmFieldType.eString, 10, "'x'"));
             Assert.True(m_DB.AddColumn("t", "e", mjDBBase.enmFieldType.eString, 0, null, "DEF_UPDATE"));
             Assert.True(m_DB.AddColumn("t", "n", mjDBBase.enmFieldType.eInteger, 0, null, "UPDATE t SET n = 5"));
-            Assert.Equal("x|''|5", Scalar("SELECT s || '|' || quote(e) || '|' || n FROM t"));
+            Assert.True(m_DB.AddColumn("t", "k", mjDBBase.enmFieldType.eDouble, 0, 1.5));
+            Assert.Equal("x|''|5|1.5", Scalar("SELECT s || '|' || quote(e) || '|' || n || '|' || k FROM t"));
             DataTable dtF = m_DB.GetSchema_Fields("t");
             DataRow drS = dtF.Rows[1];
             Assert.Equal("'x'|False|10", drS["F_DEF"] + "|" + drS["F_NULL"] + "|" + drS["F_SIZE"]);
