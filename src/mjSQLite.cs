@@ -452,16 +452,15 @@ namespace ixneNex
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    var sb = ex;
                     // Errors beginning with "Fatal error encountered" are not shown to the user.
                     // For the tunnel kind, the method instead waits for the connection to come
                     // back.
-                    if (!sb.Message.StartsWith("Fatal error encountered"))
+                    if (!ex.Message.StartsWith("Fatal error encountered"))
                     {
-                        System.Windows.Forms.MessageBox.Show(sb.Message + "\r\n" + strWork, "GetNextCodeNum Error");
+                        System.Windows.Forms.MessageBox.Show(ex.Message + "\r\n" + strWork, "GetNextCodeNum Error");
                     }
 
-                    if (DataBaseKind == mjDBLibBase.mjDBBase.enmDbTypes.eMySQLTunnel && sb.Message.StartsWith("Fatal error encountered"))
+                    if (DataBaseKind == mjDBLibBase.mjDBBase.enmDbTypes.eMySQLTunnel && ex.Message.StartsWith("Fatal error encountered"))
                     {
                         // This loop blocks the calling thread, retrying every second until
                         // KeepDbConn succeeds. It has no upper bound, and S stays null on this
